@@ -243,11 +243,11 @@ namespace Stubs
         {
             shop = null;
             NetworkLevelLoader.Instance.IsOverallLoadingDone = false;
+            Console.WriteLine("Entering " + scene + ".");
             SceneManager.LoadScene(scene, () =>
             {
                 if (spawns.TryGetValue(scene, out List<string[]> list)) foreach (string[] spec in list) Spawn(spec);
             });
-            Console.WriteLine("Entered " + scene + ".");
             Engine.Frame();
             NetworkLevelLoader.Instance.IsOverallLoadingDone = true;
         }
