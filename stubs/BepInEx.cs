@@ -126,7 +126,7 @@ namespace BepInEx.Configuration
         private readonly ConfigFile file;
         private T value;
         public T DefaultValue { get; }
-        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; DefaultValue = defaultValue; value = Clamped(defaultValue); }
+        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; DefaultValue = defaultValue; }
         public T Value
         {
             get => value;
