@@ -7,7 +7,7 @@ namespace Bounties.Tests
 {
     public class HuntTests
     {
-        private const string Hyena = "enemy \"Armored Hyena\" Hyena_x2 hyena1 Animals 10 20";
+        internal const string Hyena = "enemy \"Armored Hyena\" Hyena_x2 hyena1 Animals 10 20";
 
         /// <summary>Goes to town, buys the Chersonese paper and reads it in the region, where the given enemies stand.</summary>
         internal static string Read(Session game, params string[] enemies) =>
