@@ -85,12 +85,12 @@ namespace SideLoader.SaveData
             .SelectMany(assembly => assembly.GetTypes())
             .Where(type => typeof(PlayerSaveExtension).IsAssignableFrom(type) && !type.IsAbstract);
 
-        /// <summary>Each extension starts from the stored one, saves the character into it and is written back.</summary>
+        /// <summary>Each extension is made new, saves the character into it and is written.</summary>
         public static void SaveAll(Character character, bool isWorldHost)
         {
             foreach (Type type in Types)
             {
-                PlayerSaveExtension extension = Read(type, character.UID) ?? (PlayerSaveExtension)Activator.CreateInstance(type);
+                PlayerSaveExtension extension = (PlayerSaveExtension)Activator.CreateInstance(type);
                 extension.Save(character, isWorldHost);
                 string path = PathOf(type, character.UID);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
