@@ -4,7 +4,7 @@
  * index for Expansion.At. On load, Read builds a Contract from the stored extension, and
  * ApplyLoadedSave hands it to the region's hunt. On save, Save copies the hunt's current Contract
  * into the public fields of the extension. Both directions run only on the world host and only
- * when Expansion.At returns a hunt.
+ * when Expansion.At returns a hunt; otherwise Save writes the stored contract back.
  */
 using SideLoader.SaveData;
 
@@ -57,8 +57,8 @@ namespace RalneLin
             var hunt = Expansion.At(0);
             // Non-hosts and a missing hunt both yield null here.
             var state = isWorldHost && hunt != null ? hunt.Save(character) : null;
-            // When nothing is returned, the extension's fields are left as they were.
-            if (state == null) return;
+            // When nothing is returned, the stored contract is written back as it was.
+            if (state == null) state = Read(character);
             // Field-by-field copy; a field added to Contract must be added here, in Read, and in
             // all five classes.
             NextRestock = state.NextRestock; Reward = state.Reward; Active = state.Active; Completed = state.Completed; Expired = state.Expired; Timed = state.Timed; Deadline = state.Deadline;
@@ -91,8 +91,8 @@ namespace RalneLin
         {
             var hunt = Expansion.At(1);
             var state = isWorldHost && hunt != null ? hunt.Save(character) : null;
-            // Leaves earlier field values in place when the hunt reports nothing to save.
-            if (state == null) return;
+            // Writes the stored contract back when the hunt reports nothing to save.
+            if (state == null) state = Read(character);
             NextRestock = state.NextRestock; Reward = state.Reward; Active = state.Active; Completed = state.Completed; Expired = state.Expired; Timed = state.Timed; Deadline = state.Deadline;
             TargetUid = state.TargetUid; TargetName = state.TargetName;
         }
@@ -122,8 +122,8 @@ namespace RalneLin
         {
             var hunt = Expansion.At(2);
             var state = isWorldHost && hunt != null ? hunt.Save(character) : null;
-            // Leaves earlier field values in place when the hunt reports nothing to save.
-            if (state == null) return;
+            // Writes the stored contract back when the hunt reports nothing to save.
+            if (state == null) state = Read(character);
             NextRestock = state.NextRestock; Reward = state.Reward; Active = state.Active; Completed = state.Completed; Expired = state.Expired; Timed = state.Timed; Deadline = state.Deadline;
             TargetUid = state.TargetUid; TargetName = state.TargetName;
         }
@@ -153,8 +153,8 @@ namespace RalneLin
         {
             var hunt = Expansion.At(3);
             var state = isWorldHost && hunt != null ? hunt.Save(character) : null;
-            // Leaves earlier field values in place when the hunt reports nothing to save.
-            if (state == null) return;
+            // Writes the stored contract back when the hunt reports nothing to save.
+            if (state == null) state = Read(character);
             NextRestock = state.NextRestock; Reward = state.Reward; Active = state.Active; Completed = state.Completed; Expired = state.Expired; Timed = state.Timed; Deadline = state.Deadline;
             TargetUid = state.TargetUid; TargetName = state.TargetName;
         }
@@ -184,8 +184,8 @@ namespace RalneLin
         {
             var hunt = Expansion.At(4);
             var state = isWorldHost && hunt != null ? hunt.Save(character) : null;
-            // Leaves earlier field values in place when the hunt reports nothing to save.
-            if (state == null) return;
+            // Writes the stored contract back when the hunt reports nothing to save.
+            if (state == null) state = Read(character);
             NextRestock = state.NextRestock; Reward = state.Reward; Active = state.Active; Completed = state.Completed; Expired = state.Expired; Timed = state.Timed; Deadline = state.Deadline;
             TargetUid = state.TargetUid; TargetName = state.TargetName;
         }

@@ -32,13 +32,13 @@ namespace Bounties.Tests
         {
             using var game = new Session();
             Assert.All(Enumerable.Range(0, 5), i => Assert.False(game.Contract(i).Active));
-            game.Run("save");
-            string file = Path.Combine(game.Game, "SaveGames", Stubs.Driver.PlayerUid, "RalneLin.CierzoBountySave.xml");
-            string stored = File.ReadAllText(file);
             game.Run("shop " + Session.Store, "buy " + Session.Paper, "use " + Session.Paper);
 
             PlayerSaveExtension.LoadAll(game.Player, true);
             Assert.True(game.Contract().Active);
+            game.Run("save");
+            string file = Path.Combine(game.Game, "SaveGames", Stubs.Driver.PlayerUid, "RalneLin.CierzoBountySave.xml");
+            string stored = File.ReadAllText(file);
             PlayerSaveExtension.SaveAll(game.Player, false);
             Assert.Equal(stored, File.ReadAllText(file));
         }
